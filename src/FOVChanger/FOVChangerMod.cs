@@ -3,6 +3,8 @@ using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(FOVChanger.FOVChangerMod), "FOV Changer", "3.0.0", "ralrolix, pelledex")]
+
 namespace FOVChanger
 {
     public class FOVChangerMod : MelonMod

@@ -4,6 +4,8 @@ using UnityEngine.Rendering;
 using System.Collections.Generic;
 using BoneLib.BoneMenu;
 
+[assembly: MelonInfo(typeof(FullbrightMod.FullbrightMod), "Fullbright Toggle", "1.0.0", null)]
+
 namespace FullbrightMod
 {
     public class FullbrightMod : MelonMod
