@@ -50,7 +50,7 @@ namespace Example
                         button.Press();
                         break;
                     case "set":
-                        Set(argument[..argument.LastIndexOf(' ')], argument[(argument.LastIndexOf(' ') + 1)..]);
+                        Set(argument);
                         break;
                     case "key":
                         Input.KeysDownThisFrame.Add(Enum.Parse<KeyCode>(argument));
@@ -124,8 +124,12 @@ namespace Example
             return element;
         }
 
-        private static void Set(string path, string value)
+        // The value follows the last space; names hold spaces.
+        private static void Set(string argument)
         {
+            var space = argument.LastIndexOf(' ');
+            var path = argument[..space];
+            var value = argument[(space + 1)..];
             switch (Find(path))
             {
                 case BoolElement toggle:

@@ -93,21 +93,23 @@ namespace MelonLoader
     {
         private readonly string _identifier;
 
+        // The file's table for this category, read once for all its entries.
+        private readonly TomlTable _saved;
+
         // Each entry's current value as TOML, in creation order.
         private readonly List<(string Identifier, Func<TomlValue> Serialize)> _entries = new();
 
         internal MelonPreferences_Category(string identifier)
         {
             _identifier = identifier;
+            _saved = MelonPreferences.Load().TryGetValue(identifier, out var table) ? table as TomlTable : null;
         }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name)
         {
             var entry = new MelonPreferences_Entry<T> { Value = default_value };
             // A value already in the file wins over the default.
-            if (MelonPreferences.Load().TryGetValue(_identifier, out var table)
-                && table is TomlTable category
-                && category.TryGetValue(identifier, out var saved))
+            if (_saved != null && _saved.TryGetValue(identifier, out var saved))
             {
                 entry.Value = TomletMain.To<T>(saved);
             }
