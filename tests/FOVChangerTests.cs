@@ -34,12 +34,12 @@ namespace Tests
         }
 
         [Fact]
-        public void Slider_SetsTheCameraClampedTo40Through360()
+        public void Slider_SetsTheCameraClampedTo40Through179()
         {
             Start($"set {Slider} 100");
             Assert.Equal(100f, Fov);
             Run($"set {Slider} 500");
-            Assert.Equal((360f, 360f), (Fov, SliderValue));
+            Assert.Equal((179f, 179f), (Fov, SliderValue));
             Run($"set {Slider} 10");
             Assert.Equal((40f, 40f), (Fov, SliderValue));
         }
@@ -51,8 +51,8 @@ namespace Tests
             Assert.Equal((100f, 100f), (Fov, SliderValue));
             Run(Decrease, Decrease);
             Assert.Equal((80f, 80f), (Fov, SliderValue));
-            Run($"set {Slider} 355", Increase);
-            Assert.Equal((360f, 360f), (Fov, SliderValue));
+            Run($"set {Slider} 175", Increase);
+            Assert.Equal((179f, 179f), (Fov, SliderValue));
         }
 
         [Fact]
@@ -136,6 +136,8 @@ namespace Tests
             Camera.main.ResetStereoProjectionMatrices();
             Run("wait 0.6");
             AssertBothEyes(100f);
+            Run($"set {Slider} 200");
+            AssertBothEyes(179f);
         }
 
         private static void AssertBothEyes(float fov)

@@ -10,7 +10,7 @@ namespace FOVChanger
     public class FOVChangerMod : MelonMod
     {
         private const float MIN_FOV = 40f;
-        private const float MAX_FOV = 360f;
+        private const float MAX_FOV = 179f;
         private const float DEFAULT_FOV = 90f;
         private const float ENFORCE_INTERVAL = 0.5f;
 
@@ -177,8 +177,8 @@ namespace FOVChanger
             // AdjustFov and ApplyFov both check the enabled flag, so while disabled the menu
             // buttons do nothing at all, while the slider and Reset still update the stored value.
             if (!_modEnabledEntry.Value) return;
-            // The clamp keeps keys and menu buttons within 40–360; at 355 with a step of 10 the
-            // result is 360, not 365.
+            // The clamp keeps keys and menu buttons within 40–179; at 175 with a step of 10 the
+            // result is 179, not 185.
             var newValue = Mathf.Clamp(_currentFov + delta, MIN_FOV, MAX_FOV);
             SetFov(newValue);
         }
