@@ -91,12 +91,10 @@ namespace FOVChanger
                 var incPage = page.CreatePage("Increment Amount", Color.green);
                 foreach (var step in INCREMENT_STEPS)
                 {
-                    // A per-iteration copy gives each button its own step value for its callback.
-                    float capturedStep = step;
                     incPage.CreateFunction(
-                        $"Set Increment: {FormatStep(capturedStep)}",
+                        $"Set Increment: {FormatStep(step)}",
                         Color.green,
-                        () => SetIncrement(capturedStep));
+                        () => SetIncrement(step));
                 }
 
                 var keyPage = page.CreatePage("Keybinds", Color.blue);
@@ -179,8 +177,7 @@ namespace FOVChanger
             if (!_modEnabledEntry.Value) return;
             // The clamp keeps keys and menu buttons within 40–179; at 175 with a step of 10 the
             // result is 179, not 185.
-            var newValue = Mathf.Clamp(_currentFov + delta, MIN_FOV, MAX_FOV);
-            SetFov(newValue);
+            SetFov(Mathf.Clamp(_currentFov + delta, MIN_FOV, MAX_FOV));
         }
 
         private void OnFovChanged(float newValue)
