@@ -81,8 +81,7 @@ namespace FullbrightMod
             // Only the most recent capture is kept, so entries from a previous scene are dropped
             // before the lights now present are recorded.
             _originalLights.Clear();
-            Light[] lights = Object.FindObjectsOfType<Light>();
-            foreach (Light light in lights)
+            foreach (Light light in Object.FindObjectsOfType<Light>())
             {
                 if (light == null) continue;
                 _originalLights[light] = new OriginalLightData
