@@ -93,7 +93,7 @@ namespace FullbrightMod
                 light.shadows = LightShadows.None;
             }
 
-            // The settings must be saved before lines 103-105 overwrite them, or DisableFullbright
+            // The settings must be saved before they are overwritten below, or DisableFullbright
             // would restore the fullbright values.
             _originalAmbientIntensity = RenderSettings.ambientIntensity;
             _originalAmbientColor = RenderSettings.ambientLight;
